@@ -7,6 +7,8 @@ using MelonLoader.Preferences;
 using UnityEngine;
 using UnityEngine.UI;
 
+[assembly: MelonInfo(typeof(ManaGainLeader.ManaGainLeaderMod), "Mana Gain Leader", "1.1.0")]
+
 namespace ManaGainLeader;
 
 /// <summary>
@@ -351,8 +353,8 @@ public class ManaGainLeaderMod : MelonMod
             {
                 name = "?";
             }
-            // Gain is shown with no decimals.
-            parts.Add($"{name} {entry.Gain:0}{(top.Contains(entry.Player.Pointer) ? "*" : "")}");
+            // Two decimals, enough to tell gains apart at the 0.05 tie margin.
+            parts.Add($"{name} {entry.Gain:0.00}{(top.Contains(entry.Player.Pointer) ? "*" : "")}");
         }
         string summary = string.Join(", ", parts);
         // Logged only when the text changes, not on every check.
