@@ -27,11 +27,17 @@ public static class MelonPreferences
 
 public class MelonPreferences_Category
 {
+    /// <summary>
+    /// This category's section of the file as it was when the category was made.
+    /// </summary>
+    private readonly TomlTable _saved;
+
     internal MelonPreferences_Category(string identifier, string displayName, bool isHidden)
     {
         Identifier = identifier;
         DisplayName = displayName;
         IsHidden = isHidden;
+        _saved = MelonPreferences.Read().TryGetValue(identifier, out TomlValue section) ? section as TomlTable : null;
     }
 
     public string Identifier { get; }
@@ -46,8 +52,7 @@ public class MelonPreferences_Category
         string description = null, bool is_hidden = false, bool dont_save_default = false, ValueRange<T> validator = null)
     {
         T value = default_value;
-        if (MelonPreferences.Read().TryGetValue(Identifier, out TomlValue table) && table is TomlTable saved
-            && saved.TryGetValue(identifier, out TomlValue found))
+        if (_saved != null && _saved.TryGetValue(identifier, out TomlValue found))
         {
             value = TomletMain.To<T>(found);
         }
