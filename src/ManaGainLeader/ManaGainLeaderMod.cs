@@ -304,6 +304,11 @@ public class ManaGainLeaderMod : MelonMod
             if (!seen.Contains(pair.Key) || pair.Value == null || pair.Value.WasCollected)
             {
                 stale.Add(pair.Key);
+                // Its icon goes too, or a badge shown again would keep it beside the new one.
+                if (pair.Value != null && !pair.Value.WasCollected)
+                {
+                    UnityEngine.Object.Destroy(pair.Value.gameObject);
+                }
             }
         }
         foreach (nint key in stale)

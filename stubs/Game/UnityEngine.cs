@@ -33,6 +33,10 @@ public class Object
     {
         obj.WasCollected = true;
         Loaded.Remove(obj);
+        if (obj is GameObject gameObject)
+        {
+            gameObject.DestroyParts();
+        }
     }
 
     /// <summary>
@@ -97,6 +101,22 @@ public class GameObject : Object
     }
 
     public T GetComponent<T>() where T : Component => _components.OfType<T>().FirstOrDefault();
+
+    /// <summary>
+    /// As in Unity, a destroyed object leaves its parent and takes its components and children.
+    /// </summary>
+    internal void DestroyParts()
+    {
+        transform.SetParent(null, false);
+        foreach (Transform child in transform.Children.ToList())
+        {
+            Destroy(child.gameObject);
+        }
+        foreach (Component component in _components)
+        {
+            Destroy(component);
+        }
+    }
 }
 
 public class Component : Object
@@ -129,6 +149,8 @@ public class Behaviour : Component
 public class Transform : Component
 {
     private readonly List<Transform> _children = new List<Transform>();
+
+    internal IEnumerable<Transform> Children => _children;
 
     public Transform parent { get; private set; }
     public Vector3 localScale { get; set; } = new Vector3(1f, 1f, 1f);

@@ -54,6 +54,13 @@ public class ManaGainLeaderTests : GameTest
         ManaGainLeaderMod.TeamX.Value = 500f;
         GameScene.Play(1f);
         Assert.Equal(414f * 2f, icon.anchoredPosition.x);
+
+        // A badge hidden for a moment gets one icon again, not a second beside the old one.
+        scene.Badges[0].gameObject.SetActive(false);
+        GameScene.Play(1.5f);
+        scene.Badges[0].gameObject.SetActive(true);
+        GameScene.Play(1.5f);
+        Assert.Equal(4, Resources.FindObjectsOfTypeAll<Image>().Count(image => image.gameObject.name == "ManaMagnetIcon"));
     }
 
     [Fact]
