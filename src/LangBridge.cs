@@ -11,7 +11,7 @@ internal static class LangBridge
     /// <summary>
     /// Both delegates stay null until Find succeeds, and they are only called after it has.
     /// </summary>
-    private static Func<string, string> _t;
+    private static Func<string, string> _translate;
     private static Func<int> _version;
     private static float _nextLook;
     private static bool _found;
@@ -49,7 +49,7 @@ internal static class LangBridge
             {
                 return false;
             }
-            _t = (Func<string, string>)Delegate.CreateDelegate(typeof(Func<string, string>), translate);
+            _translate = (Func<string, string>)Delegate.CreateDelegate(typeof(Func<string, string>), translate);
             _version = (Func<int>)Delegate.CreateDelegate(typeof(Func<int>), version);
             _found = true;
         }
@@ -68,7 +68,7 @@ internal static class LangBridge
         }
         try
         {
-            return _t(english);
+            return _translate(english);
         }
         catch
         {
