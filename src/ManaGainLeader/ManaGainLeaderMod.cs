@@ -526,7 +526,7 @@ public class ManaGainLeaderMod : MelonMod
     private static void Place(RectTransform icon, Transform hudRoot, float size, float x, float y)
     {
         float scale = 1f;
-        if (icon.parent != null && hudRoot != null && hudRoot.lossyScale.x > 1e-06f)
+        if (icon.parent != null && hudRoot != null && hudRoot.lossyScale.x > 1e-6f)
         {
             // For example, a parent at half the HUD's scale gives 0.5, so size 1.3 becomes
             // localScale 2.6 and offset (8,-8) becomes (16,-16): both show at the intended HUD
